@@ -1,0 +1,388 @@
+using System;
+using System.Net.Sockets;
+using System.IO;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.Video;
+
+public class pplink : MonoBehaviour
+{
+    private Socket clientSocket;
+    public VideoPlayer VP;
+	float pleaseimg = 1.0f;
+    public Image img, img2;
+	double imgrot = 0;
+    uint waitingcimg = 0;
+    uint waitingcimgnum = 16;
+    const uint nimg = 16;
+	Sprite[] sprites = new Sprite[16];
+    uint waitingcvid = 0;
+    uint waitingcvidnum = 16;
+    const uint nvid = 16;
+    public Text debugtxt;
+	string pleasedebugtext = "";
+    bool connected = false;
+    int alivetimer;
+    byte[] loadbuff;
+    uint loadpos;
+    public GameObject debugconsole;
+    public RTC.UI.Themed.ThemedLogsContainer tlc;
+    private bool dconsole = false;
+    // Start is called before the first frame update
+    void Awake() {
+       QualitySettings.vSyncCount = 0;
+       Application.targetFrameRate = 20;
+       Screen.sleepTimeout = 1;
+    }
+    void Start()
+    {
+        debugconsole.SetActive(false);
+        Screen.sleepTimeout = SleepTimeout.NeverSleep;
+        string PP_IP_ID_FILENAME = Application.persistentDataPath + "/id.txt";
+        try {
+            string IP_ID_str = System.IO.File.ReadAllText(PP_IP_ID_FILENAME);
+            PPIPID = IP_ID_str;
+        }
+        catch (Exception) {
+            ;
+        }
+        for(int i=0;i<16;i++) {
+            string fn = Application.persistentDataPath + "/"+i.ToString()+".bin";
+            try {
+                byte[] ba = System.IO.File.ReadAllBytes(fn);
+                Texture2D t2d = new Texture2D(1,1);
+                t2d.LoadImage(ba);
+                Sprite ts = Sprite.Create(t2d, new Rect(0,0,t2d.width,t2d.height), new Vector2(t2d.width/2,t2d.height/2));
+                sprites[i] = ts;
+            }
+            catch (Exception) {
+                ;
+            }
+        }
+    }
+    void OnApplicationQuit() {
+        clientSocket.Close();
+    }
+    // Update is called once per frame
+    void Update()
+    {
+        if(Input.GetKeyDown(KeyCode.DownArrow)) {
+            tlc.Clear();
+        }
+        if(Input.GetKeyDown(KeyCode.UpArrow)) {
+            if(dconsole) {
+                debugconsole.SetActive(false);
+                dconsole = false;
+            }
+            else {
+                debugconsole.SetActive(true);
+                dconsole = true;
+            }
+        }
+        if(pleaseunlock>0) {
+            pleaseunlock--;
+            if(pleaseunlock==0) {
+                AndroidJavaClass UnityPlayer = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
+                _activity = UnityPlayer.GetStatic<AndroidJavaObject>("currentActivity");
+                _turnonoffscreen = new AndroidJavaClass("com.paradise.turnonoffscreen.turnonoffscreen");
+                object[] parameters = {
+                    _activity
+                };
+                _turnonoffscreen.CallStatic("turnon", parameters);
+            }
+        }
+        if(!connected) {
+            try {
+                clientSocket = new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp);
+                clientSocket.ReceiveBufferSize = 1048576;
+                System.Net.IPAddress ipAddress = System.Net.IPAddress.Parse("192.168.111.135"); // PP IP
+                clientSocket.Connect(ipAddress,5555);
+                Debug.Log("OK:smallpp ["+PPIPID+"] V"+Application.version);
+                clientSocket.Send(System.Text.Encoding.ASCII.GetBytes("OK:smallpp ["+PPIPID+"] V"+Application.version));
+                connected = true;
+                alivetimer = Environment.TickCount+4000;
+            }
+            catch(Exception e) {
+                Debug.LogError(String.Format("Unexpected exception : {0}", e.ToString()));
+                connected = false;
+            }
+        }
+        else { 	
+            if(waitingcvid>0) {
+                int ba3 = -1;
+                try { ba3 = clientSocket.Available; }
+                catch(Exception) { ; }
+                if(ba3<0) {
+                    clientSocket.Close();
+                    connected = false;
+                    return;
+                }
+                uint bytesAvailable2 = (uint)ba3;
+                Debug.Log("bytesAvailable2="+bytesAvailable2.ToString()+" ,waitingcvid="+waitingcvid.ToString()+" ,loadpos="+loadpos.ToString());
+                debugtxt.text = loadpos.ToString()+"/"+waitingcvid.ToString();
+                if(bytesAvailable2>=0) {
+                    byte[] ba2 = new byte[bytesAvailable2];
+                    clientSocket.Receive(ba2);
+                    uint toload = bytesAvailable2;
+                    if(bytesAvailable2 > (waitingcvid-loadpos)) toload = waitingcvid-loadpos;
+                    Array.Copy(ba2,0,loadbuff,loadpos,toload);
+                    loadpos += toload;
+                    if(loadpos >= waitingcvid) {
+                        // make the video file
+                        try {
+                            string fn = Application.persistentDataPath + "/"+waitingcvidnum.ToString()+".mp4";
+                            System.IO.File.WriteAllBytes(fn, loadbuff);
+                        }
+                        catch (Exception) { ;
+                        }
+                        loadbuff = null;
+                        waitingcvid = 0;
+                        // wait for command
+                    }
+                }
+                alivetimer = Environment.TickCount+4000;
+                return;
+            }
+            int ba = -1;
+            try { ba = clientSocket.Available; }
+            catch(Exception) { ; }
+            if(ba<0) {
+                clientSocket.Close();
+                connected = false;
+                return;
+            }
+            if(waitingcimg>0) {
+                int ba5 = -1;
+                try { ba5 = clientSocket.Available; }
+                catch(Exception) { ; }
+                if(ba5<0) {
+                    clientSocket.Close();
+                    connected = false;
+                    return;
+                }
+                uint bytesAvailable2 = (uint)ba5;
+                if(bytesAvailable2>=waitingcimg) {
+                    byte[] ba2 = new byte[bytesAvailable2];
+                    clientSocket.Receive(ba2);
+                    waitingcimg = 0;
+                    Texture2D t2d = new Texture2D(1,1);
+                    t2d.LoadImage(ba2);
+                    Sprite ts = Sprite.Create(t2d, new Rect(0,0,t2d.width,t2d.height), new Vector2(t2d.width/2,t2d.height/2));
+                    if(ts != null) {
+                        try {
+                            string fn = Application.persistentDataPath + "/"+waitingcimgnum.ToString()+".bin";
+                            System.IO.File.WriteAllBytes(fn, ba2);
+                        }
+                        catch (Exception) { ;
+                        }
+                        sprites[waitingcimgnum] = ts;
+                        Debug.Log("OK:UCIM");
+                        clientSocket.Send(System.Text.Encoding.ASCII.GetBytes("OK:UCIM"));
+                    }
+                    else {
+                        Debug.LogError("ERR:UCIM:CAN'T CREATE SPRITE");
+                        clientSocket.Send(System.Text.Encoding.ASCII.GetBytes("ERR:UCIM:CAN'T CREATE SPRITE"));
+                    }
+                }
+                alivetimer = Environment.TickCount+4000;
+                return;
+            }
+            if(Environment.TickCount>alivetimer) {
+                clientSocket.Close();
+                connected = false;
+                return;
+            }
+            int ba4 = -1;
+            try { ba4 = clientSocket.Available; }
+            catch(Exception) { ; }
+            if(ba4<0) {
+                clientSocket.Close();
+                connected = false;
+                return;
+            }
+            if(ba4 >= 20) {
+                byte[] ba3 = new byte[20];
+                clientSocket.Receive(ba3);
+                string cmd = System.Text.Encoding.Default.GetString(ba3);
+                Debug.Log("cmd["+cmd+"]");
+                debugtxt.text = cmd;
+                if(cmd == "ALIVE               ") {
+                    alivetimer = Environment.TickCount+4000;
+                    return;
+                }
+                if(cmd == "SLEEP               ") {
+                    clientSocket.Close();
+                    connected = false;
+                    onsleep();
+                }
+                if(cmd == "STOP                ") {
+                    img.gameObject.SetActive(false);
+                    img2.gameObject.SetActive(false);
+                    pleaseimg = 0.0f;
+                    VP.Stop();
+                    Debug.Log("OK:STOP");
+                    clientSocket.Send(System.Text.Encoding.ASCII.GetBytes("OK:STOP"));
+                }
+                if(cmd == "PLAY                ") {
+                    VP.enabled = true;
+                    VP.gameObject.SetActive(true);
+                    VP.Play();
+                    Debug.Log("OK:PLAY");
+                    clientSocket.Send(System.Text.Encoding.ASCII.GetBytes("OK:PLAY"));
+                }
+                if(cmd.Length > 5 && cmd.Substring(0,5) == "COLOR") {
+                    VP.enabled = false;
+                    img.gameObject.SetActive(true);
+                    uint iLocalColor = uint.Parse(cmd.Substring(5), System.Globalization.NumberStyles.HexNumber);
+                    img.color = new Color32((byte) iLocalColor, (byte)(iLocalColor>>8), (byte)(iLocalColor>>16),255);
+                    Debug.Log("OK:SHOWCOLOR");
+                    clientSocket.Send(System.Text.Encoding.ASCII.GetBytes("OK:SHOWCOLOR"));
+                }
+                if(cmd.Length > 3 && cmd.Substring(0,3) == "IMG") {
+                    float tmpf = float.Parse(cmd.Substring(3));
+                    pleaseimg = tmpf;
+                    VP.enabled = false;
+                    img2.gameObject.SetActive(true);
+                    Debug.Log("OK:IMG");
+                    clientSocket.Send(System.Text.Encoding.ASCII.GetBytes("OK:IMG"));
+                }
+                if(cmd.Length > 4 && cmd.Substring(0,4) == "DCIM") {
+                    string scc = cmd.Substring(4,1).ToUpper();
+                    int ic = System.Text.Encoding.ASCII.GetBytes(scc)[0]-'A';
+                    if((ic < 0)||(ic >= nimg)) {
+                        Debug.LogError("ERR:DCIM:BAD IMG NUM");
+                        clientSocket.Send(System.Text.Encoding.ASCII.GetBytes("ERR:DCIM:BAD IMG NUM"));
+                        return;
+                    }
+                    float rv = 0.0f;
+                    float.TryParse(cmd.Substring(5), out rv);
+                    waitingcimgnum = (uint)ic;
+                    pleaseimg = rv;
+                    VP.enabled = false;
+                    if(sprites[waitingcimgnum]) {
+                        img2.sprite = sprites[waitingcimgnum];
+                    }
+                    img2.gameObject.SetActive(true);
+                    Debug.Log("OK:DCIM");
+                    clientSocket.Send(System.Text.Encoding.ASCII.GetBytes("OK:DCIM"));
+                }
+                if(cmd.Length > 4 && cmd.Substring(0,4) == "DCVI") {
+                    string scc = cmd.Substring(4,1).ToUpper();
+                    int ic = System.Text.Encoding.ASCII.GetBytes(scc)[0]-'A';
+                    if((ic < 0)||(ic > nvid)) {
+                        Debug.LogError("ERR:DCVI:BAD VIDEO NUM");
+                        clientSocket.Send(System.Text.Encoding.ASCII.GetBytes("ERR:DCVI:BAD VIDEO NUM"));
+                        return;
+                    }
+                    img2.gameObject.SetActive(false);
+                    VP.enabled = false;
+                    VP.clip = null;
+ 
+                    string vid_filepath_and_filename = Application.persistentDataPath + "/"+ic.ToString()+".mp4";
+                    VP.url = vid_filepath_and_filename;
+                    VP.enabled = true;
+                    VP.gameObject.SetActive(true);
+                    VP.Play();
+                    Debug.Log("OK:DCVI");
+                    clientSocket.Send(System.Text.Encoding.ASCII.GetBytes("OK:DCVI"));
+                }
+                if(cmd.Length > 7 && cmd.Substring(0,5) == "UCIM=") {
+                    string scc = cmd.Substring(5,1).ToUpper();
+                    int ic = System.Text.Encoding.ASCII.GetBytes(scc)[0]-'A';
+                    if((ic < 0)||(ic >= nimg)) {
+                        Debug.LogError("ERR:UCIM:BAD IMG NUM");
+                        clientSocket.Send(System.Text.Encoding.ASCII.GetBytes("ERR:UCIM:BAD IMG NUM"));
+                        return;
+                    }
+                    waitingcimgnum = (uint)ic;
+                    uint l = uint.Parse(cmd.Substring(6,10));
+                    if(l==0) {
+                        Debug.LogError("ERR:UCIM:NULL LENGTH");
+                        clientSocket.Send(System.Text.Encoding.ASCII.GetBytes("ERR:UCIM:NULL LENGTH"));
+                        return;
+                    }
+                    waitingcimg = l;
+                    return;
+                }
+                if(cmd.Length > 7 && cmd.Substring(0,5) == "UCVI=") {
+                    string scc = cmd.Substring(5,1).ToUpper();
+                    int ic = System.Text.Encoding.ASCII.GetBytes(scc)[0]-'A';
+                    if((ic < 0)||(ic > nvid)) {
+                        Debug.LogError("ERR:UCVI:BAD VIDEO NUM");
+                        clientSocket.Send(System.Text.Encoding.ASCII.GetBytes("ERR:UCVI:BAD VIDEO NUM"));
+                        return;
+                    }
+                    waitingcvidnum = (uint)ic;
+                    uint l = uint.Parse(cmd.Substring(6,10));
+                    if(l==0) {
+                        Debug.LogError("ERR:UCVI:NULL LENGTH");
+                        clientSocket.Send(System.Text.Encoding.ASCII.GetBytes("ERR:UCVI:NULL LENGTH"));
+                        return;
+                    }
+                    loadbuff = new byte[l];
+                    loadpos = 0;
+                    waitingcvid = l;
+                    return;
+                }
+            }
+        }
+    }
+    private void FixedUpdate() {
+        if(pleaseimg != 0.0f) {
+            imgrot = imgrot + pleaseimg;
+            img2.gameObject.transform.Rotate(0,0,pleaseimg);
+            if(imgrot >= 360.0) {
+                imgrot -= 360.0;
+                img2.gameObject.transform.Rotate(0,0,-360.0f);
+            }
+            if(imgrot <= -360.0) {
+                imgrot += 360.0;
+                img2.gameObject.transform.Rotate(0,0,360.0f);
+            }
+        }
+        if(pleasedebugtext.Length > 0) {
+            debugtxt.text = pleasedebugtext;
+            pleasedebugtext = "";
+        }
+    }
+    public GameObject setupcanvas;
+    public InputField PPIPIDUI;
+    string PPIPID = "XX";
+    public void onsetup() {
+        PPIPIDUI.text = PPIPID;
+        setupcanvas.SetActive(true);
+    }
+    public void setbrgighness(float v) {
+        Screen.brightness = v;
+    }
+    AndroidJavaClass _turnonoffscreen;
+    AndroidJavaObject _activity;
+    byte[] _receiveBuffer = new byte[4096];
+    private int pleaseunlock = 0;
+    public void onsleep() {
+        AndroidJavaClass UnityPlayer = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
+        _activity = UnityPlayer.GetStatic<AndroidJavaObject>("currentActivity");
+        _turnonoffscreen = new AndroidJavaClass("com.paradise.turnonoffscreen.turnonoffscreen");
+        object[] parameters = {
+            _activity
+        };
+        _turnonoffscreen.CallStatic("turnoff", parameters);
+        pleaseunlock = 200;
+    }
+
+    public void onclosesetup() {
+        if(PPIPID != PPIPIDUI.text) {
+            PPIPID = PPIPIDUI.text;
+            string PP_IP_ID_FILENAME = Application.persistentDataPath + "/id.txt";
+            try {
+                System.IO.File.WriteAllText(PP_IP_ID_FILENAME, PPIPID);
+            }
+            catch (Exception) {
+                ;
+            }
+            clientSocket.Close();
+            connected = false;
+        }
+        setupcanvas.SetActive(false);
+    }
+}
