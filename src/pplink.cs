@@ -46,6 +46,12 @@ public class pplink : MonoBehaviour
         catch (Exception) {
             ;
         }
+        try {
+            PPIP = System.IO.File.ReadAllText(Application.persistentDataPath + "/ip.txt").Trim();
+        }
+        catch (Exception) {
+            ;
+        }
         for(int i=0;i<16;i++) {
             string fn = Application.persistentDataPath + "/"+i.ToString()+".bin";
             try {
@@ -95,7 +101,7 @@ public class pplink : MonoBehaviour
             try {
                 clientSocket = new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp);
                 clientSocket.ReceiveBufferSize = 1048576;
-                System.Net.IPAddress ipAddress = System.Net.IPAddress.Parse("192.168.111.135"); // PP IP
+                System.Net.IPAddress ipAddress = System.Net.IPAddress.Parse(PPIP); // PP IP
                 clientSocket.Connect(ipAddress,5555);
                 Debug.Log("OK:smallpp ["+PPIPID+"] V"+Application.version);
                 clientSocket.Send(System.Text.Encoding.ASCII.GetBytes("OK:smallpp ["+PPIPID+"] V"+Application.version));
@@ -348,6 +354,7 @@ public class pplink : MonoBehaviour
     public GameObject setupcanvas;
     public InputField PPIPIDUI;
     string PPIPID = "XX";
+    string PPIP = "192.168.111.135";
     public void onsetup() {
         PPIPIDUI.text = PPIPID;
         setupcanvas.SetActive(true);
