@@ -126,7 +126,8 @@ public class Scene
         {
             if (lines.TryTake(out var line)) scene.Act(line);
             scene.Frame();
-            if (scene.Display() != shown) Console.WriteLine(shown = scene.Display());
+            var screen = scene.Display();
+            if (screen != shown) Console.WriteLine(shown = screen);
             Thread.Sleep(1000 / Application.targetFrameRate);
         }
         scene.Send("OnApplicationQuit");

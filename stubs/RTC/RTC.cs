@@ -8,7 +8,6 @@ namespace RTC.Base
     public class Log
     {
         public string Type;
-        public string Message;
     }
 
     public class LoggerEvent : EventArgs
@@ -34,7 +33,7 @@ namespace RTC.Base
 
         public Logger()
         {
-            Application.logMessageReceived += (message, stackTrace, type) => Add(new Log { Type = type.ToString(), Message = message });
+            Application.logMessageReceived += (message, stackTrace, type) => Add(new Log { Type = type.ToString() });
         }
 
         void Add(Log log)
