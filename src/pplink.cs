@@ -8,6 +8,7 @@ using UnityEngine.Video;
 public class pplink : MonoBehaviour
 {
     private Socket clientSocket;
+    private IAsyncResult connecting;
     public VideoPlayer VP;
 	float pleaseimg = 1.0f;
     public Image img, img2;
@@ -99,10 +100,15 @@ public class pplink : MonoBehaviour
         }
         if(!connected) {
             try {
-                clientSocket = new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp);
-                clientSocket.ReceiveBufferSize = 1048576;
-                System.Net.IPAddress ipAddress = System.Net.IPAddress.Parse(PPIP); // PP IP
-                clientSocket.Connect(ipAddress,5555);
+                if(connecting == null) {
+                    clientSocket = new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp);
+                    clientSocket.ReceiveBufferSize = 1048576;
+                    System.Net.IPAddress ipAddress = System.Net.IPAddress.Parse(PPIP); // PP IP
+                    connecting = clientSocket.BeginConnect(ipAddress,5555,null,null);
+                }
+                if(!connecting.IsCompleted) return;
+                clientSocket.EndConnect(connecting);
+                connecting = null;
                 Debug.Log("OK:smallpp ["+PPIPID+"] V"+Application.version);
                 clientSocket.Send(System.Text.Encoding.ASCII.GetBytes("OK:smallpp ["+PPIPID+"] V"+Application.version));
                 connected = true;
@@ -110,6 +116,8 @@ public class pplink : MonoBehaviour
             }
             catch(Exception e) {
                 Debug.LogError(String.Format("Unexpected exception : {0}", e.ToString()));
+                clientSocket.Close();
+                connecting = null;
                 connected = false;
             }
         }

@@ -35,7 +35,7 @@ public class ConsoleTests
     {
         using var r = new Rig();
         r.Build().Act("down");
-        r.S.Frame(); // clears the logs, then the link fails
+        r.Until(() => r.S.errorCount.text != "0"); // clears the logs, then the link fails
         Assert.Equal(("0", "1"), (r.S.logCount.text, r.S.errorCount.text));
         r.Server.Start();
         r.Link();

@@ -1,6 +1,8 @@
 // The display client's jobs, each run as the PP server commands it.
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using UnityEngine;
@@ -12,12 +14,21 @@ public class DisplayTests
     static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAIAAAADCAIAAAA2iEnWAAAAD0lEQVR42mNg+M8AQigUAD7WBfth7j/dAAAAAElFTkSuQmCC");
 
     [Fact]
-    public void Link_AnnouncesItsIdKeepsTheLinkWhileAliveComesAndLinksAgainAfterSilenceOrADrop()
+    public void Link_AnnouncesItsIdWithoutHoldingUpFramesKeepsTheLinkWhileAliveComesAndLinksAgainAfterSilenceOrADrop()
     {
         using var r = new Rig();
         File.WriteAllText(r.Data + "/id.txt", "P7");
         var announce = "OK:smallpp [P7] V" + Application.version;
-        Assert.Equal(announce, r.Start());
+        r.Server.Start(0);
+        using var queued = new TcpClient();
+        queued.Connect(IPAddress.Loopback, 5555); // the server's queue is full: the device's link waits
+        r.Build();
+        var freed = Task.Delay(1000).ContinueWith(_ => r.Server.AcceptSocket().Close());
+        var start = Environment.TickCount;
+        r.S.Frame();
+        Assert.InRange(Environment.TickCount - start, 0, 500);
+        freed.Wait();
+        Assert.Equal(announce, r.Link());
         for (var i = 0; i < 5; i++)
         {
             r.Send("ALIVE");
