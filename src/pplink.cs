@@ -113,6 +113,7 @@ public class pplink : MonoBehaviour
                 clientSocket.Send(System.Text.Encoding.ASCII.GetBytes("OK:smallpp ["+PPIPID+"] V"+Application.version));
                 connected = true;
                 alivetimer = Environment.TickCount+4000;
+                waitingcimg = waitingcvid = 0;
             }
             catch(Exception e) {
                 Debug.LogError(String.Format("Unexpected exception : {0}", e.ToString()));
@@ -134,11 +135,11 @@ public class pplink : MonoBehaviour
                 uint bytesAvailable2 = (uint)ba3;
                 Debug.Log("bytesAvailable2="+bytesAvailable2.ToString()+" ,waitingcvid="+waitingcvid.ToString()+" ,loadpos="+loadpos.ToString());
                 debugtxt.text = loadpos.ToString()+"/"+waitingcvid.ToString();
-                if(bytesAvailable2>=0) {
-                    byte[] ba2 = new byte[bytesAvailable2];
-                    clientSocket.Receive(ba2);
+                if(bytesAvailable2>0) {
                     uint toload = bytesAvailable2;
                     if(bytesAvailable2 > (waitingcvid-loadpos)) toload = waitingcvid-loadpos;
+                    byte[] ba2 = new byte[toload];
+                    clientSocket.Receive(ba2);
                     Array.Copy(ba2,0,loadbuff,loadpos,toload);
                     loadpos += toload;
                     if(loadpos >= waitingcvid) {
@@ -153,8 +154,12 @@ public class pplink : MonoBehaviour
                         waitingcvid = 0;
                         // wait for command
                     }
+                    alivetimer = Environment.TickCount+4000;
                 }
-                alivetimer = Environment.TickCount+4000;
+                else if(Environment.TickCount>alivetimer) {
+                    clientSocket.Close();
+                    connected = false;
+                }
                 return;
             }
             int ba = -1;
@@ -176,7 +181,7 @@ public class pplink : MonoBehaviour
                 }
                 uint bytesAvailable2 = (uint)ba5;
                 if(bytesAvailable2>=waitingcimg) {
-                    byte[] ba2 = new byte[bytesAvailable2];
+                    byte[] ba2 = new byte[waitingcimg];
                     clientSocket.Receive(ba2);
                     waitingcimg = 0;
                     Texture2D t2d = new Texture2D(1,1);
@@ -198,7 +203,14 @@ public class pplink : MonoBehaviour
                         clientSocket.Send(System.Text.Encoding.ASCII.GetBytes("ERR:UCIM:CAN'T CREATE SPRITE"));
                     }
                 }
-                alivetimer = Environment.TickCount+4000;
+                if(bytesAvailable2>loadpos) {
+                    loadpos = bytesAvailable2;
+                    alivetimer = Environment.TickCount+4000;
+                }
+                else if(Environment.TickCount>alivetimer) {
+                    clientSocket.Close();
+                    connected = false;
+                }
                 return;
             }
             if(Environment.TickCount>alivetimer) {
@@ -316,6 +328,7 @@ public class pplink : MonoBehaviour
                         return;
                     }
                     waitingcimg = l;
+                    loadpos = 0;
                     return;
                 }
                 if(cmd.Length > 7 && cmd.Substring(0,5) == "UCVI=") {

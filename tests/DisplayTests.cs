@@ -51,12 +51,20 @@ public class DisplayTests
     }
 
     [Fact]
-    public void PictureUpload_WritesTheSlotsFileAndRefusesABadSlotOrNoLength()
+    public void PictureUpload_WritesTheSlotsFileAndRefusesABadSlotOrNoLengthOrAStalledUpload()
     {
         using var r = new Rig();
-        r.Start();
-        Assert.Equal("OK:UCIM", r.Upload("UCIM=B", Png));
+        var announce = r.Start();
+        r.Send("UCIM=B" + Png.Length.ToString("D10"));
+        r.Device.Send(Png);
+        r.Send("COLOR0000FF");
+        Assert.Equal("OK:UCIM", r.Read());
+        Assert.Equal("OK:SHOWCOLOR", r.Read());
         Assert.Equal(Png, File.ReadAllBytes(r.Data + "/1.bin"));
+        r.Send("UCIM=C0000000100");
+        r.Device.Send(Png);
+        Assert.Equal(announce, r.Link());
+        Assert.Equal("OK:SHOWCOLOR", r.Ask("COLOR0000FF"));
         Assert.Equal("ERR:UCIM:BAD IMG NUM", r.Ask("UCIM=Q0000000073"));
         Assert.Equal("ERR:UCIM:NULL LENGTH", r.Ask("UCIM=C0000000000"));
     }
@@ -82,16 +90,21 @@ public class DisplayTests
     }
 
     [Fact]
-    public void VideoUpload_WritesExactlyTheBytesThatComeInPiecesAndRefusesABadSlotOrNoLength()
+    public void VideoUpload_WritesExactlyTheBytesThatComeInPiecesAndRefusesABadSlotOrNoLengthOrADroppedUpload()
     {
         using var r = new Rig();
-        r.Start();
+        var announce = r.Start();
         var video = Encoding.ASCII.GetBytes("the bytes of a video, sent in two pieces");
         r.Send("UCVI=C" + video.Length.ToString("D10"));
         r.Device.Send(video[..15]);
-        Task.Delay(300).ContinueWith(_ => r.Device.Send(video[15..])); // the device waits for it in Receive
-        Assert.True(r.Until(() => File.Exists(r.Data + "/2.mp4")));
+        Task.Delay(300).ContinueWith(_ => r.Device.Send([.. video[15..], .. Encoding.ASCII.GetBytes("COLOR0000FF".PadRight(20))]));
+        Assert.Equal("OK:SHOWCOLOR", r.Read());
         Assert.Equal(video, File.ReadAllBytes(r.Data + "/2.mp4"));
+        r.Send("UCVI=D0000000100");
+        r.Device.Send(video);
+        r.Device.Close();
+        Assert.Equal(announce, r.Link());
+        Assert.Equal("OK:SHOWCOLOR", r.Ask("COLOR0000FF"));
         Assert.Equal("ERR:UCVI:BAD VIDEO NUM", r.Ask("UCVI=R0000000005"));
         Assert.Equal("ERR:UCVI:NULL LENGTH", r.Ask("UCVI=C0000000000"));
     }

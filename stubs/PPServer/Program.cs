@@ -1,8 +1,7 @@
 // Plain stand-in for the PP server that commands the display: listens on 127.0.0.1:5555, talks to the newest
 // device that links to it and prints what it sends. Each typed line goes out as a command padded to 20 bytes;
 // "UCIM=X FILE" and "UCVI=X FILE" send the file's length and then its bytes. ALIVE goes out every second,
-// but not during an upload nor between an image's bytes and the device's answer, since the device reads all that
-// has come as the image.
+// but not during an upload nor between an image's bytes and the device's answer.
 using System;
 using System.IO;
 using System.Net;
