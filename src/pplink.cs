@@ -185,9 +185,9 @@ public class pplink : MonoBehaviour
                     clientSocket.Receive(ba2);
                     waitingcimg = 0;
                     Texture2D t2d = new Texture2D(1,1);
-                    t2d.LoadImage(ba2);
+                    bool loaded = t2d.LoadImage(ba2);
                     Sprite ts = Sprite.Create(t2d, new Rect(0,0,t2d.width,t2d.height), new Vector2(t2d.width/2,t2d.height/2));
-                    if(ts != null) {
+                    if(loaded && ts != null) {
                         try {
                             string fn = Application.persistentDataPath + "/"+waitingcimgnum.ToString()+".bin";
                             System.IO.File.WriteAllBytes(fn, ba2);
@@ -265,7 +265,7 @@ public class pplink : MonoBehaviour
                     clientSocket.Send(System.Text.Encoding.ASCII.GetBytes("OK:SHOWCOLOR"));
                 }
                 if(cmd.Length > 3 && cmd.Substring(0,3) == "IMG") {
-                    float tmpf = float.Parse(cmd.Substring(3));
+                    float tmpf = float.Parse(cmd.Substring(3), System.Globalization.CultureInfo.InvariantCulture);
                     pleaseimg = tmpf;
                     VP.enabled = false;
                     img2.gameObject.SetActive(true);
@@ -281,7 +281,7 @@ public class pplink : MonoBehaviour
                         return;
                     }
                     float rv = 0.0f;
-                    float.TryParse(cmd.Substring(5), out rv);
+                    float.TryParse(cmd.Substring(5), System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out rv);
                     waitingcimgnum = (uint)ic;
                     pleaseimg = rv;
                     VP.enabled = false;
@@ -295,7 +295,7 @@ public class pplink : MonoBehaviour
                 if(cmd.Length > 4 && cmd.Substring(0,4) == "DCVI") {
                     string scc = cmd.Substring(4,1).ToUpper();
                     int ic = System.Text.Encoding.ASCII.GetBytes(scc)[0]-'A';
-                    if((ic < 0)||(ic > nvid)) {
+                    if((ic < 0)||(ic >= nvid)) {
                         Debug.LogError("ERR:DCVI:BAD VIDEO NUM");
                         clientSocket.Send(System.Text.Encoding.ASCII.GetBytes("ERR:DCVI:BAD VIDEO NUM"));
                         return;
@@ -334,7 +334,7 @@ public class pplink : MonoBehaviour
                 if(cmd.Length > 7 && cmd.Substring(0,5) == "UCVI=") {
                     string scc = cmd.Substring(5,1).ToUpper();
                     int ic = System.Text.Encoding.ASCII.GetBytes(scc)[0]-'A';
-                    if((ic < 0)||(ic > nvid)) {
+                    if((ic < 0)||(ic >= nvid)) {
                         Debug.LogError("ERR:UCVI:BAD VIDEO NUM");
                         clientSocket.Send(System.Text.Encoding.ASCII.GetBytes("ERR:UCVI:BAD VIDEO NUM"));
                         return;
