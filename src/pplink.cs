@@ -16,7 +16,7 @@ public class pplink : MonoBehaviour
     uint waitingcimg = 0;
     uint waitingcimgnum = 16;
     const uint nimg = 16;
-	Sprite[] sprites = new Sprite[16];
+	Sprite[] sprites = new Sprite[nimg];
     uint waitingcvid = 0;
     uint waitingcvidnum = 16;
     const uint nvid = 16;
@@ -53,7 +53,7 @@ public class pplink : MonoBehaviour
         catch (Exception) {
             ;
         }
-        for(int i=0;i<16;i++) {
+        for(int i=0;i<nimg;i++) {
             string fn = Application.persistentDataPath + "/"+i.ToString()+".bin";
             try {
                 byte[] ba = System.IO.File.ReadAllBytes(fn);
