@@ -41,8 +41,7 @@ public class pplink : MonoBehaviour
         Screen.sleepTimeout = SleepTimeout.NeverSleep;
         string PP_IP_ID_FILENAME = Application.persistentDataPath + "/id.txt";
         try {
-            string IP_ID_str = System.IO.File.ReadAllText(PP_IP_ID_FILENAME);
-            PPIPID = IP_ID_str;
+            PPIPID = System.IO.File.ReadAllText(PP_IP_ID_FILENAME);
         }
         catch (Exception) {
             ;
@@ -265,8 +264,7 @@ public class pplink : MonoBehaviour
                     clientSocket.Send(System.Text.Encoding.ASCII.GetBytes("OK:SHOWCOLOR"));
                 }
                 if(cmd.Length > 3 && cmd.Substring(0,3) == "IMG") {
-                    float tmpf = float.Parse(cmd.Substring(3), System.Globalization.CultureInfo.InvariantCulture);
-                    pleaseimg = tmpf;
+                    pleaseimg = float.Parse(cmd.Substring(3), System.Globalization.CultureInfo.InvariantCulture);
                     VP.enabled = false;
                     img2.gameObject.SetActive(true);
                     Debug.Log("OK:IMG");
