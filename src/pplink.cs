@@ -10,7 +10,7 @@ public class pplink : MonoBehaviour
     private Socket clientSocket;
     private IAsyncResult connecting;
     public VideoPlayer VP;
-	float pleaseimg = 1.0f;
+	float imgrotspeed = 1.0f;
     public Image img, img2;
 	double imgrot = 0;
     uint waitingcimg = 0;
@@ -243,7 +243,7 @@ public class pplink : MonoBehaviour
                 if(cmd == "STOP                ") {
                     img.gameObject.SetActive(false);
                     img2.gameObject.SetActive(false);
-                    pleaseimg = 0.0f;
+                    imgrotspeed = 0.0f;
                     VP.Stop();
                     Debug.Log("OK:STOP");
                     clientSocket.Send(System.Text.Encoding.ASCII.GetBytes("OK:STOP"));
@@ -264,7 +264,7 @@ public class pplink : MonoBehaviour
                     clientSocket.Send(System.Text.Encoding.ASCII.GetBytes("OK:SHOWCOLOR"));
                 }
                 if(cmd.Length > 3 && cmd.Substring(0,3) == "IMG") {
-                    pleaseimg = float.Parse(cmd.Substring(3), System.Globalization.CultureInfo.InvariantCulture);
+                    imgrotspeed = float.Parse(cmd.Substring(3), System.Globalization.CultureInfo.InvariantCulture);
                     VP.enabled = false;
                     img2.gameObject.SetActive(true);
                     Debug.Log("OK:IMG");
@@ -281,7 +281,7 @@ public class pplink : MonoBehaviour
                     float rv = 0.0f;
                     float.TryParse(cmd.Substring(5), System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out rv);
                     waitingcimgnum = (uint)ic;
-                    pleaseimg = rv;
+                    imgrotspeed = rv;
                     VP.enabled = false;
                     if(sprites[waitingcimgnum]) {
                         img2.sprite = sprites[waitingcimgnum];
@@ -353,9 +353,9 @@ public class pplink : MonoBehaviour
         }
     }
     private void FixedUpdate() {
-        if(pleaseimg != 0.0f) {
-            imgrot = imgrot + pleaseimg;
-            img2.gameObject.transform.Rotate(0,0,pleaseimg);
+        if(imgrotspeed != 0.0f) {
+            imgrot = imgrot + imgrotspeed;
+            img2.gameObject.transform.Rotate(0,0,imgrotspeed);
             if(imgrot >= 360.0) {
                 imgrot -= 360.0;
                 img2.gameObject.transform.Rotate(0,0,-360.0f);
