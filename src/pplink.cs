@@ -123,15 +123,15 @@ public class pplink : MonoBehaviour
         }
         else { 	
             if(waitingcvid>0) {
-                int ba3 = -1;
-                try { ba3 = clientSocket.Available; }
+                int vidavailable = -1;
+                try { vidavailable = clientSocket.Available; }
                 catch(Exception) { ; }
-                if(ba3<0) {
+                if(vidavailable<0) {
                     clientSocket.Close();
                     connected = false;
                     return;
                 }
-                uint bytesAvailable2 = (uint)ba3;
+                uint bytesAvailable2 = (uint)vidavailable;
                 Debug.Log("bytesAvailable2="+bytesAvailable2.ToString()+" ,waitingcvid="+waitingcvid.ToString()+" ,loadpos="+loadpos.ToString());
                 debugtxt.text = loadpos.ToString()+"/"+waitingcvid.ToString();
                 if(bytesAvailable2>0) {
@@ -161,24 +161,24 @@ public class pplink : MonoBehaviour
                 }
                 return;
             }
-            int ba = -1;
-            try { ba = clientSocket.Available; }
+            int available = -1;
+            try { available = clientSocket.Available; }
             catch(Exception) { ; }
-            if(ba<0) {
+            if(available<0) {
                 clientSocket.Close();
                 connected = false;
                 return;
             }
             if(waitingcimg>0) {
-                int ba5 = -1;
-                try { ba5 = clientSocket.Available; }
+                int imgavailable = -1;
+                try { imgavailable = clientSocket.Available; }
                 catch(Exception) { ; }
-                if(ba5<0) {
+                if(imgavailable<0) {
                     clientSocket.Close();
                     connected = false;
                     return;
                 }
-                uint bytesAvailable2 = (uint)ba5;
+                uint bytesAvailable2 = (uint)imgavailable;
                 if(bytesAvailable2>=waitingcimg) {
                     byte[] ba2 = new byte[waitingcimg];
                     clientSocket.Receive(ba2);
@@ -217,18 +217,18 @@ public class pplink : MonoBehaviour
                 connected = false;
                 return;
             }
-            int ba4 = -1;
-            try { ba4 = clientSocket.Available; }
+            int cmdavailable = -1;
+            try { cmdavailable = clientSocket.Available; }
             catch(Exception) { ; }
-            if(ba4<0) {
+            if(cmdavailable<0) {
                 clientSocket.Close();
                 connected = false;
                 return;
             }
-            if(ba4 >= 20) {
-                byte[] ba3 = new byte[20];
-                clientSocket.Receive(ba3);
-                string cmd = System.Text.Encoding.Default.GetString(ba3);
+            if(cmdavailable >= 20) {
+                byte[] cmdbytes = new byte[20];
+                clientSocket.Receive(cmdbytes);
+                string cmd = System.Text.Encoding.Default.GetString(cmdbytes);
                 Debug.Log("cmd["+cmd+"]");
                 debugtxt.text = cmd;
                 if(cmd == "ALIVE               ") {
