@@ -122,6 +122,11 @@ public class pplink : MonoBehaviour
             }
         }
         else { 	
+            if(Environment.TickCount>alivetimer) {
+                clientSocket.Close();
+                connected = false;
+                return;
+            }
             if(waitingcvid>0) {
                 int vidavailable = -1;
                 try { vidavailable = clientSocket.Available; }
@@ -154,10 +159,6 @@ public class pplink : MonoBehaviour
                         // wait for command
                     }
                     alivetimer = Environment.TickCount+4000;
-                }
-                else if(Environment.TickCount>alivetimer) {
-                    clientSocket.Close();
-                    connected = false;
                 }
                 return;
             }
@@ -206,15 +207,6 @@ public class pplink : MonoBehaviour
                     loadpos = bytesAvailable2;
                     alivetimer = Environment.TickCount+4000;
                 }
-                else if(Environment.TickCount>alivetimer) {
-                    clientSocket.Close();
-                    connected = false;
-                }
-                return;
-            }
-            if(Environment.TickCount>alivetimer) {
-                clientSocket.Close();
-                connected = false;
                 return;
             }
             int cmdavailable = -1;
